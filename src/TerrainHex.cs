@@ -107,7 +107,7 @@ public class TerrainHex : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
 		}
 	}
 
-	public void UpdateIcons (bool hover)
+	public void UpdateIcons (bool hover = false)
 	{
 		// Every blip is destroyed before the rebuild, so repeated calls never stack icons.
 		shieldBlips.ForEach(Destroy);
