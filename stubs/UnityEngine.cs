@@ -152,6 +152,7 @@ namespace UnityEngine
 		public Transform transform => gameObject.transform;
 		public T GetComponent<T> () => gameObject.GetComponent<T>();
 		public T GetComponentInChildren<T> () => gameObject.GetComponentInChildren<T>();
+		public T[] GetComponentsInChildren<T> () => gameObject.GetComponentsInChildren<T>();
 		internal Component Copy () => (Component)MemberwiseClone();
 	}
 
