@@ -461,11 +461,11 @@ public class Game : MonoBehaviour
             endTurnButton.transform.DOMoveY(5, 0.5f);
         });
 
-        // This check runs when the cycle starts, not after the attacks land. The count of 6 is
-        // only true before any deep hex has been slashed.
+        // This check runs when the cycle starts, not after the attacks land. The count equals the
+        // size of the deep forest only before any deep hex has been slashed.
         if (terrainMap.Values.Any(t => t.type == DeepForest && t.hp < t.maxHp))
         {
-            if (terrainMap.Values.Count(t => t.type == DeepForest) == 6 && Achieve("woodThreatened"))
+            if (terrainMap.Values.Count(t => t.type == DeepForest) == deepForest.Count && Achieve("woodThreatened"))
             {
                 queuedDialogue.Insert(0,
                     new DialogueEntry(

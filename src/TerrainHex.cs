@@ -83,6 +83,9 @@ public class TerrainHex : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
 		spellObject = transform.Find("Spell");
 		spellSprite = spellObject.GetComponent<SpriteRenderer>();
 		spellSprite.enabled = false;
+
+		comboObject = transform.Find("Combo");
+		comboSprite = comboObject.GetComponent<SpriteRenderer>();
 	}
 
 	public void OnPointerEnter (PointerEventData eventData)
