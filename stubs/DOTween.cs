@@ -140,7 +140,7 @@ namespace DG.Tweening
 			}
 		}
 
-		protected override void Advance (float time) => set(lerp(from, to, duration > 0 ? Math.Min(1, time / duration) : 1));
+		protected override void Advance (float time) => set(time >= duration ? to : lerp(from, to, time / duration));
 	}
 
 	/// <summary>Runs its tweens and callbacks at their places, in order of place.</summary>
