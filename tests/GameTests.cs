@@ -80,7 +80,8 @@ public class GameTests
 		Assert.Contains("Canvas/Tooltip (0, 0): Deep Forest", screen);
 		Assert.Contains("Overlay/Tooltip (1.5, -0.33): Cast\\nDistant Sight\\n(3 essence)", screen);
 
-		Assert.Contains("Canvas/Spellpage (0, 0): distantSightRecipe", Play.Run("click 1 0", "wait 1", "look"));
+		Assert.Contains("Canvas/Spellpage (-512, 0): distantSightRecipe", Play.Run("click 1 0", "wait 1", "hover 0 0", "wait 1", "look"));
+		Assert.Contains("Canvas/Spellpage (0, 0): distantSightRecipe", Play.Run("hover 1 0", "wait 1", "look"));
 	}
 
 	[Fact]
