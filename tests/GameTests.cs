@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using drifter;
 using UnityEngine;
@@ -50,7 +49,7 @@ public class GameTests
 		// The cast-Sight prompt takes no click, and closes once Sight is cast.
 		Play.CloseDialogue();
 		Play.CloseDialogue();
-		Play.Run("wait 1.5", "click DialogueBox", "wait 0.5", "click DialogueBox");
+		Play.CloseDialogue();
 		var prompt = Game.instance.dialogueActive;
 		Assert.StartsWith("Remember now the DISTANT SIGHT", Play.Dialogue().all);
 		Play.Run("click 1 0", "wait 0.1");
@@ -87,7 +86,7 @@ public class GameTests
 	[Fact]
 	public void CastingSpendsEssenceOnEachSpellAndItsCombos ()
 	{
-		var game = Play.Ready();
+		Play.Ready();
 		var map = Play.Map;
 		// The forest hex farthest out has fog within two steps of it.
 		var edge = map.Values.Where(t => t.type.inForest).OrderByDescending(t => t.coordinates.DistanceTo(Centre)).First().coordinates;
@@ -118,7 +117,7 @@ public class GameTests
 	[Fact]
 	public void ACycleAttacksShieldsFirstThenFiresTheSpellsThenAddsEssence ()
 	{
-		var game = Play.Ready();
+		Play.Ready();
 		var map = Play.Map;
 		var village = Play.Get<List<Hex>>("cityCells")[0];
 		map[village].visible = true;
