@@ -74,10 +74,7 @@ namespace UnityEngine
 			if (obj is GameObject gameObject)
 			{
 				gameObject.transform.SetParent(null, false);
-				foreach (var behaviour in gameObject.GetComponentsInChildren<MonoBehaviour>())
-				{
-					PlayerLoop.Remove(behaviour);
-				}
+				PlayerLoop.Remove(gameObject);
 			}
 			else if (obj is Component component)
 			{
@@ -257,10 +254,7 @@ namespace UnityEngine
 		public static void AddPrefab (string name, GameObject prefab)
 		{
 			prefabs[name] = prefab;
-			foreach (var behaviour in prefab.GetComponentsInChildren<MonoBehaviour>())
-			{
-				PlayerLoop.Remove(behaviour);
-			}
+			PlayerLoop.Remove(prefab);
 		}
 
 		public static T Load<T> (string path) where T : Object
@@ -289,6 +283,15 @@ namespace UnityEngine
 			{
 				behaviour.destroyed = true;
 				behaviours.Remove(behaviour);
+			}
+		}
+
+		/// <summary>Takes every script of the tree out of the loop.</summary>
+		internal static void Remove (GameObject tree)
+		{
+			foreach (var behaviour in tree.GetComponentsInChildren<MonoBehaviour>())
+			{
+				Remove(behaviour);
 			}
 		}
 
