@@ -81,7 +81,8 @@ public static class Program
 		var victory = UI("Victory", canvas, typeof(Image)).transform;
 		Label("Title", victory);
 		Label("ThankYou", victory);
-		UI("Tooltip", canvas, typeof(TextMeshProUGUI), typeof(Tooltip));
+		// The tooltip label sits in a box, which Tooltip moves to where the tip is asked for.
+		UI("Tooltip", UI("TooltipBox", canvas).transform, typeof(TextMeshProUGUI), typeof(Tooltip));
 		// The spell buttons come before the Game component, so they start first.
 		foreach (var (name, hotkey, spell) in new[] { ("VitalCharm", "q", Game.Charm), ("WardOfOvergrowth", "w", Game.Overgrowth), ("DistantSight", "e", Game.Sight) })
 		{

@@ -55,7 +55,7 @@ public class DialogueBox : MonoBehaviour, IPointerClickHandler
             onCompletes.ForEach(action => action());
             transform.localPosition += V3(0, 300, 0);
             game.dialogueActive = null;
-            Destroy(this);
+            Destroy(gameObject);
         }
         else
             transform.DOLocalMoveY(startY + 300, 1).From().SetEase(Ease.InOutCubic).OnComplete(() => {
@@ -163,7 +163,7 @@ public class DialogueBox : MonoBehaviour, IPointerClickHandler
             return;
         complete = true;
         game.dialogueActive = null;
-        transform.DOLocalMoveY(startY + 300, 1).SetEase(Ease.InCubic).OnComplete(() => Destroy(this));
+        transform.DOLocalMoveY(startY + 300, 1).SetEase(Ease.InCubic).OnComplete(() => Destroy(gameObject));
         onCompletes.ForEach(action => action());
     }
 }

@@ -435,8 +435,8 @@ public class Game : MonoBehaviour
             if (turn % 7 == 0 && citiesPlaced < 3)
             {
                 // Chooses among the ten grass cells farthest from all existing villages, and each
-                // must be more than two tiles from every village.
-                var targetCell = grassCells.Where(h => cityCells.Min(c => h.DistanceTo(c)) > 2).OrderBy(h => -cityCells.Min(h.DistanceTo)).Take(10).ToList().RandItem();
+                // must be more than two tiles from every village and hold no building.
+                var targetCell = grassCells.Where(h => terrainMap[h].building == null && cityCells.Min(c => h.DistanceTo(c)) > 2).OrderBy(h => -cityCells.Min(h.DistanceTo)).Take(10).ToList().RandItem();
                 PlaceBuilding(targetCell, new Building("Village", "", "City") { integrity = 6});
                 citiesPlaced++;
                 cityCells.Add(targetCell);
@@ -762,10 +762,9 @@ public class Game : MonoBehaviour
 
     private void PlaceRandomCamp(Hex cityCell)
     {
-        // Picks among the ten nearest grass cells farther than one tile from the city. Grass here
-        // includes Slashed hexes and hexes that already hold a building, so a new camp can land on
-        // an existing one.
-        var targetCells = grassCells.Where(h => h.DistanceTo(cityCell) > 1).OrderBy(cityCell.DistanceTo).Take(10).ToList();
+        // Picks among the ten nearest grass cells farther than one tile from the city that hold no
+        // building. Grass here includes Slashed hexes.
+        var targetCells = grassCells.Where(h => terrainMap[h].building == null && h.DistanceTo(cityCell) > 1).OrderBy(cityCell.DistanceTo).Take(10).ToList();
 
         if (targetCells.Count > 0)
         {
@@ -887,10 +886,9 @@ public class Game : MonoBehaviour
                         terrainHex.type = Slashed;
                         forestCells.Remove(terrainHex.coordinates);
                         grassCells.Add(terrainHex.coordinates);
-                        // This runs inside a tween callback while parentSeq is already playing.
-                        // Whether the appended step still runs depends on DOTween's handling of
-                        // appends to a started sequence.
-                        RecheckVision(parentSeq);
+                        // This runs inside a tween callback while parentSeq is already playing,
+                        // and a started sequence takes no more steps, so the check gets its own.
+                        RecheckVision(DOTween.Sequence());
                         RecheckShields();
                     }));
                     attackSequence.Append(terrainHex.flashSprite.DOColor(Color.clear, 0.15f));

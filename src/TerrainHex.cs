@@ -199,9 +199,9 @@ public class TerrainHex : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
 	{
 		hoverSprite.enabled = false;
 
-		// At full health, the hpBlips list exists only because of the hover, so it is cleared when
-		// the pointer leaves.
-		if (hp >= maxHp)
+		// On a forest tile at full health, the hpBlips list exists only because of the hover, so it
+		// is cleared when the pointer leaves. Elsewhere it holds a building's axes, which stay.
+		if (type.inForest && hp >= maxHp)
 		{
 			hpBlips.ForEach(Destroy);
 			hpBlips.Clear();
@@ -251,6 +251,9 @@ public class TerrainHex : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
 		spellSprite.DOColor(Color.yellow, 0.25f).SetEase(Ease.InOutElastic).OnComplete(() =>
 		{
 			spellSprite.enabled = false;
+			// The hidden icon goes back to its usual size and colour for the next cast to pop from.
+			spellObject.localScale = drifter.Extensions.V3(1, 1);
+			spellSprite.color = Color.white;
 		});
 
 		mod = null;

@@ -16,6 +16,8 @@ public class Tooltip : MonoBehaviour
 			return;
 		}
 		instance.label.text = label;
+		instance.box.position = position;
+		instance.enabled = true;
 	}
 
 	public static void ClearTip ()

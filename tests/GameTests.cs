@@ -73,14 +73,20 @@ public class GameTests
 	{
 		Play.Ready();
 		var village = Play.Get<List<Hex>>("cityCells")[0];
-		Assert.Contains("Canvas/Tooltip (0, 0): ???, ???", Play.Run($"hover {village.q} {village.r}", "look"));
+		Assert.Contains($"Canvas/TooltipBox/Tooltip {village.ToWorldFlat(new Vector2(1, 1)) + new Vector2(100, 30)}: ???, ???", Play.Run($"hover {village.q} {village.r}", "look"));
 
 		var screen = Play.Run("hover 1 0", "look");
-		Assert.Contains("Canvas/Tooltip (0, 0): Deep Forest", screen);
+		Assert.Contains("Canvas/TooltipBox/Tooltip (101.5, 30.87): Deep Forest", screen);
 		Assert.Contains("Overlay/Tooltip (1.5, -0.33): Cast\\nDistant Sight\\n(3 essence)", screen);
 
 		Assert.Contains("Canvas/Spellpage (-512, 0): distantSightRecipe", Play.Run("click 1 0", "wait 1", "hover 0 0", "wait 1", "look"));
 		Assert.Contains("Canvas/Spellpage (0, 0): distantSightRecipe", Play.Run("hover 1 0", "wait 1", "look"));
+
+		// A camp's axes stay when the pointer leaves its hex.
+		Play.Run("click EndTurnButton", "wait 5");
+		var camp = Play.Get<List<Hex>>("campCells")[0];
+		Play.Map[camp].Reveal(0);
+		Assert.Contains("axe0: axeBlip", Play.Run("wait 2", $"hover {camp.q} {camp.r}", "hover 0 0", $"look {camp.q} {camp.r}"));
 	}
 
 	[Fact]
@@ -155,6 +161,13 @@ public class GameTests
 			Play.Run("click EndTurnButton", "wait 5");
 			Assert.Equal(villages, Play.Get<List<Hex>>("cityCells").Count);
 		}
+
+		// With only built-on grass left, no camp is placed.
+		var camps = Play.Get<List<Hex>>("campCells");
+		var count = camps.Count;
+		Play.Get<HashSet<Hex>>("grassCells").IntersectWith(camps);
+		Play.Run("click EndTurnButton", "wait 5");
+		Assert.Equal(count, camps.Count);
 	}
 
 	[Fact]
@@ -188,6 +201,11 @@ public class GameTests
 		Assert.Null(map[forest].spell);
 		Assert.Contains("Terrain: slashedForestHex", Play.Run("look 2 -2"));
 		Assert.DoesNotContain(forest, Play.Get<HashSet<Hex>>("forestCells"));
+		// A spell cast there once it grows back pops in to its usual size and colour.
+		map[forest].CastSpell(Game.Charm);
+		Play.Run("wait 1");
+		Assert.Equal(1, map[forest].transform.Find("Spell").localScale.x);
+		Assert.Equal(Color.white, map[forest].transform.Find("Spell").GetComponent<SpriteRenderer>().color);
 
 		// The forest falls first, and its line shows before the farewell.
 		Assert.StartsWith("A sector of the Wood has been completely destroyed.", Play.Dialogue().all);
@@ -234,6 +252,7 @@ public class GameTests
 		Play.CloseDialogue();
 		var screen = Play.Run("wait 3", "look");
 		Assert.Null(Game.instance.dialogueActive);
+		Assert.DoesNotContain("DialogueBox", screen);
 		Assert.Equal(1, Play.Board(screen).Count(c => c == '!'));
 	}
 
