@@ -95,7 +95,7 @@ public class DialogueBox : MonoBehaviour, IPointerClickHandler
                         // Only one speech sound plays per frame, however many characters that
                         // frame reveals.
                         soundPlayed = true;
-                        game.PlaySound($"speak", 0.8f, 1.2f, RandFloat(1.5f, 1.9f));
+                        game.PlaySound("speak", 0.8f, 1.2f, RandFloat(1.5f, 1.9f));
                     }
 
                     charactersShown += 1;

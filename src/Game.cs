@@ -34,24 +34,24 @@ public class Game : MonoBehaviour
     private HashSet<Hex> grassCells;
     private HashSet<Hex> forestCells;
     private List<Hex> deepForest;
-    public static Game.TerrainType Grass = new TerrainType("Grassland", "grassHex", false);
-    public static Game.TerrainType Ocean = new TerrainType("Ocean", "oceanHex", false);
-    public static Game.TerrainType DeepForest = new TerrainType("Deep Forest", "deepForestHex", true);
-    public static Game.TerrainType Forest = new TerrainType("Forest", "forestHex", true);
-    public static Game.TerrainType Slashed = new TerrainType("Felled Forest", "slashedForestHex", false);
-    public static List<Game.Spell> allSpells = new List<Spell>();
-    public static Game.Spell Charm = new Spell(8, "Vital Charm", "vitalCharm", $"Draws vital energy from the surrounding Wood, converting it to spell essence.\n\nGenerates one spell essence a cycle.") {grantsEnergy = true};
-    public static Game.Spell Overgrowth = new Spell(-1, "Ward of Overgrowth", "overgrowth", $"Weaves undergrowth into tight knots, disrupting attempts to penetrate the brush.\n\nAdds one defense to forest within two tiles.") {grantsDefense = true};
-    public static Game.Spell Sight = new Spell(-1, "Distant Sight", "distantSight", $"Expands the mind of the Wood outward to pry into enemy plans.\n\nExtends sight for two tiles, allowing prediction of enemy intent from buildings within sight.") {grantsSight = true};
-    public static Game.Spell TeemingExpanse = new Spell(4, "Teeming Expanse", "teemingExpanse", $"Spurs new growth, stretching the boundaries of the Wood.\n\nCreates one forest each cycle on an empty forest-adjacent space within 3 tiles.") {grantsDefense = true};
-    public static Game.Spell BewilderingGrasp = new Spell(0, "Bewildering Grasp", "bewilderingGrasp", "Grows reaching vines which spread towards nearby settlements and encampments.\n\nDeals one damage each cycle to each nearby building.") {grantsDefense = true};
-    public static Game.Spell VerdantRejuvenation = new Spell(5, "Verdant Rejuvenation", "verdantRejuvenation", $"Channels vital energy into dying and damaged plants in the surrounding area.\n\nHeals one heart a cycle from all damaged forest tiles within 3 tiles.") {grantsDefense = true};
-    public static Game.Spell WaywardSeeds = new Spell(2, "Wayward Seeds", "waywardSeeds", $"Produces floating spores and flying seeds to spread new plant life far away.\n\nGenerates one forest tile each cycle on a grassland tile within vision that is not adjacent to the Wood.") {grantsSight = true};
-    public static Game.Spell WatchfulEyes = new Spell(6, "Watchful Eyes", "watchfulEye", $"Scans nearby territory for areas currently out of sight.\n\nReveals two hidden tiles a cycle for as long as this spell lasts.") {grantsSight = true};
-    public static Game.Spell CreepingDread = new Spell(1, "Creeping Dread", "creepingDread", $"Evokes fear in those who ponder the proximity of the Wood.\n\nDeals one damage each cycle to a random building in sight.") {grantsSight = true};
-    public static Game.Spell WaveOfRegrowth = new Spell(3, "Wave of Regrowth", "waveOfRegrowth", $"Rekindles growth and life from destruction and decay.\n\nReplants a nearby destroyed forest each cycle.") {grantsEnergy = true};
-    public static Game.Spell SpiraledEcho = new Spell(10, "Spiraled Echo", "spiraledEcho", $"Bends nearby magic into fractal patterns, recurring their effect.\n\nAdjacent spells with per-cycle abilities trigger an additional time each cycle.") {grantsEnergy = true};
-    public static Game.Spell FlourishingVigor = new Spell(7, "Flourishing Vigor", "flourishingVigor", $"Focuses vital energy from nearby magic into additional essence.\n\nGenerates one spell essence each cycle for each unique type of adjacent spell.") {grantsEnergy = true};
+    public static TerrainType Grass = new TerrainType("Grassland", "grassHex", false);
+    public static TerrainType Ocean = new TerrainType("Ocean", "oceanHex", false);
+    public static TerrainType DeepForest = new TerrainType("Deep Forest", "deepForestHex", true);
+    public static TerrainType Forest = new TerrainType("Forest", "forestHex", true);
+    public static TerrainType Slashed = new TerrainType("Felled Forest", "slashedForestHex", false);
+    public static List<Spell> allSpells = new List<Spell>();
+    public static Spell Charm = new Spell(8, "Vital Charm", "vitalCharm", "Draws vital energy from the surrounding Wood, converting it to spell essence.\n\nGenerates one spell essence a cycle.") {grantsEnergy = true};
+    public static Spell Overgrowth = new Spell(-1, "Ward of Overgrowth", "overgrowth", "Weaves undergrowth into tight knots, disrupting attempts to penetrate the brush.\n\nAdds one defense to forest within two tiles.") {grantsDefense = true};
+    public static Spell Sight = new Spell(-1, "Distant Sight", "distantSight", "Expands the mind of the Wood outward to pry into enemy plans.\n\nExtends sight for two tiles, allowing prediction of enemy intent from buildings within sight.") {grantsSight = true};
+    public static Spell TeemingExpanse = new Spell(4, "Teeming Expanse", "teemingExpanse", "Spurs new growth, stretching the boundaries of the Wood.\n\nCreates one forest each cycle on an empty forest-adjacent space within 3 tiles.") {grantsDefense = true};
+    public static Spell BewilderingGrasp = new Spell(0, "Bewildering Grasp", "bewilderingGrasp", "Grows reaching vines which spread towards nearby settlements and encampments.\n\nDeals one damage each cycle to each nearby building.") {grantsDefense = true};
+    public static Spell VerdantRejuvenation = new Spell(5, "Verdant Rejuvenation", "verdantRejuvenation", "Channels vital energy into dying and damaged plants in the surrounding area.\n\nHeals one heart a cycle from all damaged forest tiles within 3 tiles.") {grantsDefense = true};
+    public static Spell WaywardSeeds = new Spell(2, "Wayward Seeds", "waywardSeeds", "Produces floating spores and flying seeds to spread new plant life far away.\n\nGenerates one forest tile each cycle on a grassland tile within vision that is not adjacent to the Wood.") {grantsSight = true};
+    public static Spell WatchfulEyes = new Spell(6, "Watchful Eyes", "watchfulEye", "Scans nearby territory for areas currently out of sight.\n\nReveals two hidden tiles a cycle for as long as this spell lasts.") {grantsSight = true};
+    public static Spell CreepingDread = new Spell(1, "Creeping Dread", "creepingDread", "Evokes fear in those who ponder the proximity of the Wood.\n\nDeals one damage each cycle to a random building in sight.") {grantsSight = true};
+    public static Spell WaveOfRegrowth = new Spell(3, "Wave of Regrowth", "waveOfRegrowth", "Rekindles growth and life from destruction and decay.\n\nReplants a nearby destroyed forest each cycle.") {grantsEnergy = true};
+    public static Spell SpiraledEcho = new Spell(10, "Spiraled Echo", "spiraledEcho", "Bends nearby magic into fractal patterns, recurring their effect.\n\nAdjacent spells with per-cycle abilities trigger an additional time each cycle.") {grantsEnergy = true};
+    public static Spell FlourishingVigor = new Spell(7, "Flourishing Vigor", "flourishingVigor", "Focuses vital energy from nearby magic into additional essence.\n\nGenerates one spell essence each cycle for each unique type of adjacent spell.") {grantsEnergy = true};
     /// <summary>
     /// This table must be declared after all twelve Spell fields. Static initializers run in
     /// textual order, so any spell referenced here before its own declaration would still be null.
@@ -84,7 +84,7 @@ public class Game : MonoBehaviour
     };
     
     public static List<SpellButton> spellButtons = new List<SpellButton>();
-    public Game.Spell selectedSpell = Sight;
+    public Spell selectedSpell = Sight;
     public DialogueBox dialogueActive;
     private Dictionary<Spell, Transform> spellbook;
     private List<DialogueEntry> queuedDialogue = new List<DialogueEntry>();
@@ -290,27 +290,27 @@ public class Game : MonoBehaviour
         if (!tutorialComplete)
         {
             queuedDialogue.Add(new DialogueEntry(
-                $"Awake, child. Stir from sleep of centuries. A new danger is growing. Your aid will be required once more."));
+                "Awake, child. Stir from sleep of centuries. A new danger is growing. Your aid will be required once more."));
             queuedDialogue.Add(new DialogueEntry(
-                $"This Wood has seen the rise and fall of countless mortal generations. Human lives are ephemeral as wind, but The Wood endures. Like frost, the mortal shadow melts and evaporates in the passing of an instant.\n\nYet a rising challenge has been felt, deep within the Roots. Mortal impermanence has given rise to progress. The Wood will soon be threatened.",
+                "This Wood has seen the rise and fall of countless mortal generations. Human lives are ephemeral as wind, but The Wood endures. Like frost, the mortal shadow melts and evaporates in the passing of an instant.\n\nYet a rising challenge has been felt, deep within the Roots. Mortal impermanence has given rise to progress. The Wood will soon be threatened.",
                 () =>
                 {
                     PlaceBuilding(cityCell, new Building("Village", "", "City") { integrity = 6 });
                 }));
             queuedDialogue.Add(new DialogueEntry(
-                $"Even today this island harbors a small settlement. Barely two dozen mortals live there now, but the Wood must be wary. They fear to venture near at present, but curiosity and greed will seize their minds before long.\n\nThey tend strange grains in expectation of a meager harvest. In time, they will turn their eye to the Wood, and begin to wonder what greater harvests might be gleaned within."));
+                "Even today this island harbors a small settlement. Barely two dozen mortals live there now, but the Wood must be wary. They fear to venture near at present, but curiosity and greed will seize their minds before long.\n\nThey tend strange grains in expectation of a meager harvest. In time, they will turn their eye to the Wood, and begin to wonder what greater harvests might be gleaned within."));
             queuedDialogue.Add(new DialogueEntry(
-                $"The wards on this place have dwindled over the long ages, and you have likely forgotten the ways of their working. Fear not. The mysteries will return to you in time. For now, search within for three memories. These will guide you along the path."));
+                "The wards on this place have dwindled over the long ages, and you have likely forgotten the ways of their working. Fear not. The mysteries will return to you in time. For now, search within for three memories. These will guide you along the path."));
             // The tutorial steps wait either for the matching cast or for the second turn, so
             // skipping them never stalls the queue.
             queuedDialogue.Add(new DialogueEntry(() => Achieved("castSight") || turn > 1,
-                $"Remember now the DISTANT SIGHT. Extend your mind beyond the borders of the Wood. Gaze outward.\n\n[Select the DISTANT SIGHT spell at top right, then click to cast it on the edge of the Wood, near the enemy presence highlighted in red.]"));
+                "Remember now the DISTANT SIGHT. Extend your mind beyond the borders of the Wood. Gaze outward.\n\n[Select the DISTANT SIGHT spell at top right, then click to cast it on the edge of the Wood, near the enemy presence highlighted in red.]"));
             queuedDialogue.Add(new DialogueEntry(() => Achieved("castBinding") || turn > 1,
-                $"The DISTANT SIGHT spell will help us to perceive the enemy's intent. Now turn your attention to the WARD OF OVERGROWTH. Strengthen the boundaries of the Wood. Hold fast the perimeter.\n\n[Select the WARD OF OVERGROWTH spell at top right, then click to cast it near the sight spell to protect it.]"));
+                "The DISTANT SIGHT spell will help us to perceive the enemy's intent. Now turn your attention to the WARD OF OVERGROWTH. Strengthen the boundaries of the Wood. Hold fast the perimeter.\n\n[Select the WARD OF OVERGROWTH spell at top right, then click to cast it near the sight spell to protect it.]"));
             queuedDialogue.Add(new DialogueEntry(() => Achieved("castCharm") || turn > 1,
-                $"The WARD OF OVERGROWTH will strengthen our defenses. Finally, remember the VITAL CHARM. It will be necessary to generate spell essence.\n\n[Select the VITAL CHARM spell at top right, then click to cast it deep within the Wood.]"));
+                "The WARD OF OVERGROWTH will strengthen our defenses. Finally, remember the VITAL CHARM. It will be necessary to generate spell essence.\n\n[Select the VITAL CHARM spell at top right, then click to cast it deep within the Wood.]"));
             queuedDialogue.Add(new DialogueEntry(
-                $"The VITAL CHARM will generate energy, which we will need in great abundance.\n\nIt is now time to begin your work in earnest. You must protect the Wood from harm.",
+                "The VITAL CHARM will generate energy, which we will need in great abundance.\n\nIt is now time to begin your work in earnest. You must protect the Wood from harm.",
                 () =>
                 {
                     tutorialComplete = true;
@@ -469,7 +469,7 @@ public class Game : MonoBehaviour
             {
                 queuedDialogue.Insert(0,
                     new DialogueEntry(
-                        $"This is grave. The deep Wood is in direct threat. The trees there are strong, but they cannot withstand a prolonged and direct assault. Child, you must deal with this at once."));
+                        "This is grave. The deep Wood is in direct threat. The trees there are strong, but they cannot withstand a prolonged and direct assault. Child, you must deal with this at once."));
             }
         }
     }
@@ -722,21 +722,21 @@ public class Game : MonoBehaviour
                                         {
                                             queuedDialogue.Insert(0,
                                                 new DialogueEntry(
-                                                    $"We have prevailed. The remaining few who made their homes here have retreated across the water. They will no longer slash nor burn. Thank you, child, truly. There will come a day again when the mortals attempt to plunder this island. Perhaps a decade, perhaps millennia. Until then, rest now in peace. We will waken you should the need arise.",
+                                                    "We have prevailed. The remaining few who made their homes here have retreated across the water. They will no longer slash nor burn. Thank you, child, truly. There will come a day again when the mortals attempt to plunder this island. Perhaps a decade, perhaps millennia. Until then, rest now in peace. We will waken you should the need arise.",
                                                     WinGame));
                                         }
                                         else
                                         {
                                             queuedDialogue.Insert(0,
                                                 new DialogueEntry(
-                                                    $"Well done, child. The denizens of that village have scattered, driven away by fear of the Wood. There are yet more mortals who steel their will against us and plan further conquest. Press on, and finish the task, that there may be peace here again."));
+                                                    "Well done, child. The denizens of that village have scattered, driven away by fear of the Wood. There are yet more mortals who steel their will against us and plan further conquest. Press on, and finish the task, that there may be peace here again."));
                                         }
                                     }
                                     else if (Achieve("destroyCamp"))
                                     {
                                         queuedDialogue.Insert(0,
                                             new DialogueEntry(
-                                                $"Wonderful. The inhabitants of that camp have broken wills, and have fled back to their homes. These few at least will attempt no further encroachment on the Wood."));
+                                                "Wonderful. The inhabitants of that camp have broken wills, and have fled back to their homes. These few at least will attempt no further encroachment on the Wood."));
                                     }
 
                                     // Clears the building from both lists. A camp left in
@@ -873,14 +873,14 @@ public class Game : MonoBehaviour
                             {
                                 queuedDialogue.Insert(0,
                                     new DialogueEntry(
-                                        $"Our worst fears are realized. The mortal threat has reached our deepest roots, and defiled the inner grove. It was a valiant attempt, but now we must begin to fade. Goodbye, child.",
+                                        "Our worst fears are realized. The mortal threat has reached our deepest roots, and defiled the inner grove. It was a valiant attempt, but now we must begin to fade. Goodbye, child.",
                                         LoseGame));
                             }
                         }
                         else if (Achieve("loseForest"))
                         {
                             queuedDialogue.Insert(0, new DialogueEntry(
-                                $"A sector of the Wood has been completely destroyed. You must redouble your efforts. The mortals cannot reach the center of the Wood. Our survival depends upon it."));
+                                "A sector of the Wood has been completely destroyed. You must redouble your efforts. The mortals cannot reach the center of the Wood. Our survival depends upon it."));
                         }
                         
                         terrainHex.type = Slashed;
@@ -1019,7 +1019,7 @@ public class Game : MonoBehaviour
                 {
                     queuedDialogue.Insert(0,
                         new DialogueEntry(
-                            $"This is a good start. Now, proceed to the next cycle and see what will happen."));
+                            "This is a good start. Now, proceed to the next cycle and see what will happen."));
                 }
 
                 overlayLabel.DOColor(Color.yellow, 0.5f).From().SetEase(Ease.Flash);
@@ -1081,7 +1081,7 @@ public class Game : MonoBehaviour
                     var currentTurn = turn;
                     queuedDialogue.Insert(0,
                         new DialogueEntry(() => turn > currentTurn,
-                            $"You no longer have sufficient spell essence to work any magic. Proceed to the next cycle to collect additional essence. The Wood will naturally generate two spell essence a cycle, but the the VITAL CHARM will be critical in increasing your essence production."));
+                            "You no longer have sufficient spell essence to work any magic. Proceed to the next cycle to collect additional essence. The Wood will naturally generate two spell essence a cycle, but the the VITAL CHARM will be critical in increasing your essence production."));
                 }
 
                 PlaySound("no", 0.9f, 1.1f);
