@@ -272,9 +272,8 @@ public class Game : MonoBehaviour
             }
 
             hexComp.sprite = hexSprite;
-            var coords = hex.GetComponent<TerrainHex>();
-            coords.coordinates = h;
-            terrainMap[h] = coords;
+            hexComp.coordinates = h;
+            terrainMap[h] = hexComp;
             hex.transform.Translate(h.ToWorldFlat(hexSize));
         });
 
@@ -390,7 +389,7 @@ public class Game : MonoBehaviour
     public void EndTurn()
     {
         sleeping = true;
-        endTurnButton.transform.DOMoveY(-100, 0.5f);
+        endTurnButton.DOMoveY(-100, 0.5f);
         turn++;
         var seq = DOTween.Sequence();
 
@@ -451,14 +450,14 @@ public class Game : MonoBehaviour
                 AddLoggingTarget(h, camp.strength);
             });
 
-            foreach (var dmg in terrainMap.Values)
+            foreach (var terrain in terrainMap.Values)
             {
-                dmg.queuedDamage = 0;
-                if (dmg.building != null) dmg.building.queuedDamage = 0;
+                terrain.queuedDamage = 0;
+                if (terrain.building != null) terrain.building.queuedDamage = 0;
             }
 
             sleeping = false;
-            endTurnButton.transform.DOMoveY(5, 0.5f);
+            endTurnButton.DOMoveY(5, 0.5f);
         });
 
         // This check runs when the cycle starts, not after the attacks land. The count equals the
@@ -483,7 +482,7 @@ public class Game : MonoBehaviour
         bool hasEffect = false;
         if (terrain.spell != null)
         {
-            if (terrain.spell?.grantsEnergy == true)
+            if (terrain.spell.grantsEnergy)
             {
                 // Spells are matched by name throughout this method, which agrees with
                 // Spell.Equals.
@@ -685,7 +684,7 @@ public class Game : MonoBehaviour
 
     private Sequence DamageBuildings(TerrainHex source, List<Hex> targets)
     {
-        var graspSeq = DOTween.Sequence();
+        var damageSeq = DOTween.Sequence();
         targets.ForEach(o =>
         {
             if (terrainMap.ContainsKey(o))
@@ -699,10 +698,10 @@ public class Game : MonoBehaviour
                     if (target.building.integrity > target.building.queuedDamage)
                     {
                         target.building.queuedDamage++;
-                        graspSeq.AppendCallback(() => PlaySound("hit", 2, 2.15f));
-                        graspSeq.Insert(0, source.flashSprite.DOColor(C(0.9f, 0.2f, 0.7f, 0.5f), 0.25f));
-                        graspSeq.Insert(0, target.flashSprite.DOColor(C(0.9f, 0.2f, 0.7f, 0.5f), 0.25f));
-                        graspSeq.InsertCallback(0.25f, () =>
+                        damageSeq.AppendCallback(() => PlaySound("hit", 2, 2.15f));
+                        damageSeq.Insert(0, source.flashSprite.DOColor(C(0.9f, 0.2f, 0.7f, 0.5f), 0.25f));
+                        damageSeq.Insert(0, target.flashSprite.DOColor(C(0.9f, 0.2f, 0.7f, 0.5f), 0.25f));
+                        damageSeq.InsertCallback(0.25f, () =>
                         {
                             // The building may already be gone by the time the callback runs, so
                             // its state is checked again here.
@@ -751,13 +750,13 @@ public class Game : MonoBehaviour
                                 target.UpdateIcons();
                             }
                         });
-                        graspSeq.Insert(0.25f, source.flashSprite.DOColor(Color.clear, 0.25f));
-                        graspSeq.Insert(0.25f, target.flashSprite.DOColor(Color.clear, 0.25f));
+                        damageSeq.Insert(0.25f, source.flashSprite.DOColor(Color.clear, 0.25f));
+                        damageSeq.Insert(0.25f, target.flashSprite.DOColor(Color.clear, 0.25f));
                     }
                 }
             }
         });
-        return graspSeq;
+        return damageSeq;
     }
 
     private void PlaceRandomCamp(Hex cityCell)
@@ -1237,12 +1236,12 @@ public class Game : MonoBehaviour
     {
         if (coordinates != null && allowedToAct && terrainMap.ContainsKey(coordinates) && terrainMap[coordinates].type.inForest && terrainMap[coordinates].spell == null)
         {
-            overlay.transform.position = (coordinates.ToWorldFlat(hexSize) - V2(0, 1.2f));
+            overlay.position = coordinates.ToWorldFlat(hexSize) - V2(0, 1.2f);
             overlayLabel.text = $"Cast\n{selectedSpell.name}\n(3 essence)";
         }
         else
         {
-            overlay.transform.position = V2(-1000, 0);
+            overlay.position = V2(-1000, 0);
         }
     }
 
