@@ -157,7 +157,7 @@ public class TerrainHex : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
 		{
 			// Hearts show when the tile is damaged, or on hover even at full health. They go into
 			// hpBlips and use the same top slots as the axe blips.
-			if (hp < maxHp | hover)
+			if (hp < maxHp || hover)
 			{
 				for (int i = 0; i < maxHp; i++)
 				{
@@ -343,7 +343,7 @@ public class TerrainHex : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
 		if (!visible)
 		{
 			// A building placed under fog tints that fog red.
-			DOTweenModuleSprite.DOColor(fogSprite, Color.red, 0.5f);
+			fogSprite.DOColor(Color.red, 0.5f);
 			fogSprite.sortingOrder--;
 		}
 		UpdateIcons(false);
